@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 public sealed class SylaRixInstaller : Form
 {
-    private const string BaseUrl = "http://203.0.113.10:8080";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SYLARIX_BASE_URL") ?? "http://203.0.113.10:8080";
     private TextBox pathBox;
     private ComboBox modeBox;
     private ComboBox resolutionBox;
@@ -147,7 +147,7 @@ public sealed class SylaRixInstaller : Form
     {
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         string shortcutPath = Path.Combine(desktop, "SylaRix.lnk");
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Activator.CreateInstance(Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell"));
         dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe");
         shortcut.Arguments = "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(installDir, "SylaRixLauncher.ps1") + "\"";
