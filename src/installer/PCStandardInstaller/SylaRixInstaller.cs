@@ -134,12 +134,12 @@ public sealed class SylaRixInstaller : Form
 
     private void ConfigureRegistry()
     {
-        int[] modes = { 1, 2, 3, 4, 5, 7, 8 };
+        int[] resolutionCodes = { 1, 2, 3, 4, 5, 7, 8 };
         using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Webzen\Mu\Config"))
         {
             key.SetValue("LangSelection", "Por");
             key.SetValue("WindowMode", modeBox.SelectedIndex == 0 ? 1 : 0, RegistryValueKind.DWord);
-            key.SetValue("Resolution", modes[resolutionBox.SelectedIndex], RegistryValueKind.DWord);
+            key.SetValue("Resolution", resolutionCodes[resolutionBox.SelectedIndex], RegistryValueKind.DWord);
         }
     }
 
